@@ -63,6 +63,11 @@ public unsafe class ManagedCMidiIn : IDisposable
 		GC.SuppressFinalize(this);
 	}
 
+	public string GetDeviceName(int index)
+	{
+		return MidiNative.MidiInGetDeviceName(_pMidiIn, index);
+	}
+
 	public int GetDeviceCount()
 	{
 		return MidiNative.MidiInGetDeviceCount(_pMidiIn);

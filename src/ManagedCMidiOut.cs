@@ -63,6 +63,11 @@ public unsafe class ManagedCMidiOut : IDisposable
 		GC.SuppressFinalize(this);
 	}
 
+	public string GetDeviceName(int index)
+	{
+		return MidiNative.MidiOutGetDeviceName(_pMidiOut, index);
+	}
+
 	public int GetDeviceCount()
 	{
 		return MidiNative.MidiOutGetDeviceCount(_pMidiOut);

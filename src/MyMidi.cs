@@ -130,7 +130,7 @@ public partial class MyMidi : IDisposable{
 	public unsafe bool MidiInStart(){
 		_midiIn._pMidiIn->deviceID=_inDevice;
 		// A zero return from the native call means the input port failed to start.
-		int ret=Module1.hu(_midiIn._pMidiIn);
+		int ret=MidiNative.MidiInStart(_midiIn._pMidiIn);
 		bool result;
 		if(ret==0){
 			result=false;
@@ -292,10 +292,10 @@ public partial class MyMidi : IDisposable{
 	    
 	}
 	public unsafe int GetInputDeviceCount(){
-		return Module1.lb(_midiIn._pMidiIn);
+		return MidiNative.MidiInGetDeviceCount(_midiIn._pMidiIn);
 	}
 	public unsafe int GetOutputDeviceCount(){
-		return Module1.la(_midiOut._pMidiOut);
+		return MidiNative.MidiOutGetDeviceCount(_midiOut._pMidiOut);
 	}
 	public string GetInputDeviceName(int index){
 		return _midiIn.GetDeviceName(index);
@@ -311,7 +311,7 @@ public partial class MyMidi : IDisposable{
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool OpenOutputDevice(int index){
 		_outDevice=index;
-		int ret=Module1.ie(_midiOut._pMidiOut,(uint)index);
+		int ret=MidiNative.MidiOutOpen(_midiOut._pMidiOut,(uint)index);
 		bool result;
 		if(ret==0){
 			result=false;
@@ -322,7 +322,7 @@ public partial class MyMidi : IDisposable{
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool CloseInputDevice(){
-		int ret=Module1.hq(_midiIn._pMidiIn);
+		int ret=MidiNative.MidiInClose(_midiIn._pMidiIn);
 		bool result;
 		if(ret==0){
 			result=false;
@@ -333,7 +333,7 @@ public partial class MyMidi : IDisposable{
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool CloseOutputDevice(){
-		int ret=Module1.ig(_midiOut._pMidiOut);
+		int ret=MidiNative.MidiOutClose(_midiOut._pMidiOut);
 		bool result;
 		if(ret==0){
 			result=false;

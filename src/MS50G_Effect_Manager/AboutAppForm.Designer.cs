@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 namespace MS50G_Effect_Manager
 {
-	public class AboutAppForm : System.Windows.Forms.Form
+	public partial class AboutAppForm : System.Windows.Forms.Form
 	{
 
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

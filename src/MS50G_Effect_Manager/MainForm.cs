@@ -738,6 +738,46 @@ namespace MS50G_Effect_Manager
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
+        protected bool Process_CheckDeviceID()
+        {
+            int error = this._myMidi.CheckDeviceID();
+            if (error != 0)
+            {
+                this.ErrorProcess(1, error);
+                return false;
+            }
+            // 0x58 is the MS-50G's device ID.
+            if (this._myMidi._deviceID != 0x58)
+            {
+                Alert.ShowAlertIllegalDeviceConnected();
+                this.EnableExitButton();
+                return false;
+            }
+            this._appData.ConnectedDeviceID = this._myMidi._deviceID;
+            this._appData.ConnectedDeviceVersion = this._myMidi._version;
+            return true;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        protected bool Process_CheckDeviceMode()
+        {
+            int error = this._myMidi.InfoRead();
+            if (error != 0)
+            {
+                this.ErrorProcess(2, error);
+                return false;
+            }
+            // Info 1 is boot mode, where the pedal takes no effects.
+            if (this._myMidi.m_Info == 1)
+            {
+                Alert.ShowAlertConnectDeviceOnBootMode();
+                this.EnableExitButton();
+                return false;
+            }
+            return true;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_GetSemaphore()
         {
             int semaphoreStatus = 0;
