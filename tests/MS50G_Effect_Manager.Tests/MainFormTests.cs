@@ -28,17 +28,17 @@ namespace MS50G_Effect_Manager.Tests
                 StartWritingProcess();
             }
 
-            public string Text(string control)
+            public string TextOf(string control)
             {
                 return Controls[control].Text;
             }
 
-            public void Click(string button)
+            public void Press(string button)
             {
                 ((Button)Controls[button]).PerformClick();
             }
 
-            public bool Enabled(string control)
+            public bool IsEnabled(string control)
             {
                 return Controls[control].Enabled;
             }
@@ -63,10 +63,10 @@ namespace MS50G_Effect_Manager.Tests
             {
                 Assert.Equal(12, form.List.Items.Count);
                 Assert.Equal(new[] { 0, 2, 3, 5, 9 }, form.List.CheckedIndices.Cast<int>());
-                Assert.Equal("Remain  77%", form.Text("RemainLabel"));
-                Assert.Equal("5 / 12", form.Text("SelectedNumLabel"));
-                Assert.Equal("MS-50G found.", form.Text("FoundLabel"));
-                Assert.True(form.Enabled("WriteEffectsButton"));
+                Assert.Equal("Remain  77%", form.TextOf("RemainLabel"));
+                Assert.Equal("5 / 12", form.TextOf("SelectedNumLabel"));
+                Assert.Equal("MS-50G found.", form.TextOf("FoundLabel"));
+                Assert.True(form.IsEnabled("WriteEffectsButton"));
             }
         }
 
@@ -77,21 +77,21 @@ namespace MS50G_Effect_Manager.Tests
             {
                 ProgressBar remain = (ProgressBar)form.Controls["RemainProgress"];
                 form.List.SetItemChecked(1, true);
-                Assert.Equal("Remain  76%", form.Text("RemainLabel"));
-                Assert.Equal("6 / 12", form.Text("SelectedNumLabel"));
+                Assert.Equal("Remain  76%", form.TextOf("RemainLabel"));
+                Assert.Equal("6 / 12", form.TextOf("SelectedNumLabel"));
 
-                form.Click("SelectAllButton");
-                Assert.Equal("12 / 12", form.Text("SelectedNumLabel"));
-                Assert.Equal("Remain  -12%", form.Text("RemainLabel"));
+                form.Press("SelectAllButton");
+                Assert.Equal("12 / 12", form.TextOf("SelectedNumLabel"));
+                Assert.Equal("Remain  -12%", form.TextOf("RemainLabel"));
                 Assert.Equal(100, remain.Value);
                 Assert.Equal(Color.FromArgb(0xff, 0, 0).ToArgb(), remain.ForeColor.ToArgb());
-                Assert.False(form.Enabled("WriteEffectsButton"));
+                Assert.False(form.IsEnabled("WriteEffectsButton"));
 
-                form.Click("SelectNoneButton");
-                Assert.Equal("0 / 12", form.Text("SelectedNumLabel"));
-                Assert.False(form.Enabled("WriteEffectsButton"));
+                form.Press("SelectNoneButton");
+                Assert.Equal("0 / 12", form.TextOf("SelectedNumLabel"));
+                Assert.False(form.IsEnabled("WriteEffectsButton"));
                 form.List.SetItemChecked(2, true);
-                Assert.True(form.Enabled("WriteEffectsButton"));
+                Assert.True(form.IsEnabled("WriteEffectsButton"));
             }
         }
 
@@ -101,13 +101,13 @@ namespace MS50G_Effect_Manager.Tests
             using (TestForm form = new TestForm())
             {
                 Pedal.Unplug();
-                form.Click("RescanDeviceButton");
-                Assert.Equal("Device not found.", form.Text("FoundLabel"));
-                Assert.False(form.Enabled("WriteEffectsButton"));
+                form.Press("RescanDeviceButton");
+                Assert.Equal("Device not found.", form.TextOf("FoundLabel"));
+                Assert.False(form.IsEnabled("WriteEffectsButton"));
                 Pedal.Plug();
-                form.Click("RescanDeviceButton");
-                Assert.Equal("MS-50G found.", form.Text("FoundLabel"));
-                Assert.True(form.Enabled("WriteEffectsButton"));
+                form.Press("RescanDeviceButton");
+                Assert.Equal("MS-50G found.", form.TextOf("FoundLabel"));
+                Assert.True(form.IsEnabled("WriteEffectsButton"));
             }
         }
 
@@ -120,7 +120,7 @@ namespace MS50G_Effect_Manager.Tests
                 form.List.SetItemChecked(1, true);
                 form.List.SetItemChecked(8, true);
 
-                Thread writer = new Thread(form.Write);
+                Thread writer = new Thread(form.Write) { IsBackground = true };
                 writer.Start();
                 Form alert = null;
                 for (int i = 0; i < 3000 && alert == null; i++)
@@ -130,9 +130,10 @@ namespace MS50G_Effect_Manager.Tests
                     alert = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
                 }
                 Assert.NotNull(alert);
-                // The completion alert is the one without a title; the error alerts have one.
-                Assert.Equal("", alert.Text);
+                string title = alert.Text;
                 alert.Invoke((Action)alert.Close);
+                // The completion alert is the one without a title; the error alerts have one.
+                Assert.Equal("", title);
                 Assert.True(writer.Join(5000));
                 Application.DoEvents();
                 Assert.Equal(100, ((ProgressBar)form.Controls["WriteProgress"]).Value);
@@ -170,7 +171,7 @@ namespace MS50G_Effect_Manager.Tests
         {
             TestForm form = new TestForm();
             Assert.True(Directory.Exists(Path.Combine(TempFolder, "ExtractDat")));
-            form.Click("ExitButton");
+            form.Press("ExitButton");
             Assert.True(form.IsDisposed);
             Assert.False(Directory.Exists(Path.Combine(TempFolder, "ExtractDat")));
         }
