@@ -78,8 +78,13 @@ public partial class MyMidi : IDisposable{
 	protected void ProcTime(Object obj){ProcEnter();}
 	//	Dispose
 	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing){
-		if(disposing)
+		if(disposing){
 			StopReceiveThread();
+			_recvTimer.Dispose();
+			_event.Close();
+			_midiIn.Dispose();
+			_midiOut.Dispose();
+		}
 	}
 	//	バイナリ読み込み
 	//	in:		path	パス
@@ -218,7 +223,7 @@ public partial class MyMidi : IDisposable{
 		){
 			int offset=0;
 			// Sends the image in chunks of at most 0x800 bytes; e.g. 5000 bytes go as 2048, 2048,
-			// 904. Any failed chunk returns at once, leaving the device file open.
+			// 904. A failed chunk closes the device file and returns.
 			do{
 				int size=_binSize-offset;
 				int tempSize;
@@ -228,8 +233,10 @@ public partial class MyMidi : IDisposable{
 					tempSize=0x800;
 				}
 				int size2=tempSize;
-				if(FileWrite(_binData,offset,size2)<0)
+				if(FileWrite(_binData,offset,size2)<0){
+					FileClose();
 					return;
+				}
 				offset=size2+offset;
 			}while(_binSize!=offset);
 			if(FileClose()>=0){

@@ -174,9 +174,11 @@ namespace MS50G_Effect_Manager
                 ZipFile zipFile;
                 try
                 {
-                    zipFile = ZipFile.Read(fileFullPath);
-                    zipFile.Password = @"#LQ+%gm$-B+z}.DZ";
-                    zipFile.ExtractAll(_datFolderPath);
+                    using (zipFile = ZipFile.Read(fileFullPath))
+                    {
+                        zipFile.Password = @"#LQ+%gm$-B+z}.DZ";
+                        zipFile.ExtractAll(_datFolderPath);
+                    }
                 }
                 catch (Exception)
                 {

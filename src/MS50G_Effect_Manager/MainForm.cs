@@ -179,8 +179,8 @@ namespace MS50G_Effect_Manager
         }
 
         /// <summary>
-        /// Sets the stop flag and gives a running write thread a single 500 ms pause. The thread is
-        /// not joined, so it may still be running when the ZDL file and the MIDI ports are closed.
+        /// Sets the stop flag and waits for a running write thread to stop at its next check, so
+        /// that it is no longer running when the ZDL file and the MIDI ports are closed.
         /// </summary>
         private void ReleaseResources()
         {
@@ -190,7 +190,7 @@ namespace MS50G_Effect_Manager
                 this._stopThreadFlag = true;
                 if (thread.IsAlive)
                 {
-                    Thread.Sleep(500);
+                    thread.Join();
                 }
             }
             this._appData.CloseZDLFile();
@@ -827,9 +827,9 @@ namespace MS50G_Effect_Manager
             }
             if (errorCode != 0)
             {
-                Alert.ShowAlertFailedRespondenceReceived(2, 0);
+                Alert.ShowAlertFailedRespondenceReceived(2, errorCode);
                 this.EnableExitButton();
-                this.ErrorProcessRespondence(2, errorCode);
+                this.Process_ReleaseSemaphore();
                 return false;
             }
             return true;

@@ -153,6 +153,35 @@ namespace MS50G_Effect_Manager.Tests
         }
 
         [Fact]
+        public void ClosingTheWindowDuringAWriteStopsAfterAWholeFile()
+        {
+            TestForm form = new TestForm();
+            string archive = Path.Combine(TempFolder, "ExtractDat", form.Data.DatFolderName);
+            var sources = Directory.GetFiles(archive).ToDictionary(Path.GetFileName, File.ReadAllBytes);
+            string largest = Path.Combine(_pedal, form.Data.FileName(9));
+            form.Press("WriteEffectsButton");
+            for (int i = 0; i < 3000 && !File.Exists(largest); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            form.Close();
+            Assert.True(form.IsDisposed);
+            string[] written = Directory.GetFiles(_pedal);
+            Thread.Sleep(1000);
+            Assert.Empty(Application.OpenForms);
+            Assert.Equal(written, Directory.GetFiles(_pedal));
+            foreach (string file in written)
+            {
+                Assert.Equal(sources[Path.GetFileName(file)], File.ReadAllBytes(file));
+            }
+            // The stopped write leaves the pedal in file mode with the semaphore held.
+            MyMidi midi = Pedal.Open();
+            midi.DoFileModeEnd();
+            midi.DoRelSemaphore();
+        }
+
+        [Fact]
         public void HelpDialogsShowTheVersionAndTheLicence()
         {
             using (AboutAppForm about = new AboutAppForm())
