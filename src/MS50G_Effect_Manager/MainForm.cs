@@ -75,18 +75,17 @@ namespace MS50G_Effect_Manager
                 // Events are enabled here and then disabled again around the bulk Add below, so
                 // that filling the list does not run the ItemCheck handler for every item.
                 this.EnableItemCheckEvent();
-                int num;
-                bool flag;
+                int index;
+                bool selected;
                 List<string> notFoundEffectList = new List<string>();
-                // A non-zero result picks a case below by (errorDat - 2). Codes 2 to 5 are fatal
-                // and close the form. Code 6 only reports each missing effect and loading
-                // continues. Any other value is ignored.
+                // Codes 2 to 5 are fatal and close the form. Code 6 only reports each missing
+                // effect and loading continues. Any other value is ignored.
                 int errorDat = this._appData.LoadDat(notFoundEffectList);
                 if (errorDat != 0)
                 {
-                    switch ((errorDat - 2))
+                    switch (errorDat)
                     {
-                        case 0:
+                        case 2:
                             Alert.ShowAlertDatFileNotFound();
                             // Close inside the constructor returns before InitializeComponent, so
                             // none of the controls exist yet.
@@ -94,25 +93,25 @@ namespace MS50G_Effect_Manager
                             completed = true;
                             return;
 
-                        case 1:
+                        case 3:
                             Alert.ShowAlertLoadingDatFileFailed();
                             base.Close();
                             completed = true;
                             return;
 
-                        case 2:
+                        case 4:
                             Alert.ShowAlertEffectListNotFound();
                             base.Close();
                             completed = true;
                             return;
 
-                        case 3:
+                        case 5:
                             Alert.ShowAlertLoadingEffectListFailed();
                             base.Close();
                             completed = true;
                             return;
 
-                        case 4:
+                        case 6:
                             foreach (string current in notFoundEffectList)
                             {
                                 Alert.ShowAlertEffectNotFound(current);
@@ -130,25 +129,25 @@ namespace MS50G_Effect_Manager
                 // The return value is discarded here.
                 this._appData.TotalMustWriteSize(0x1000);
                 this.DisableItemCheckEvent();
-                for (num = 0; num < this._appData.ZdlCount(); num++)
+                for (index = 0; index < this._appData.ZdlCount(); index++)
                 {
-                    if (this._appData.IsDefault(num))
+                    if (this._appData.IsDefault(index))
                     {
                         // Called for default effects only, before any size is summed. The return
                         // value is not used.
-                        this._appData.ZdlSize(num, (int) 0x1000);
+                        this._appData.ZdlSize(index, 0x1000);
                     }
                     if (lastSelectedInfoResult)
                     {
-                        flag = this._appData.LastSelected(num);
+                        selected = this._appData.LastSelected(index);
                     }
                     else
                     {
-                        flag = this._appData.IsDefault(num);
+                        selected = this._appData.IsDefault(index);
                     }
                     // The list index must match the AppData effect index, because every later size
                     // and file lookup uses the list position as the effect number.
-                    this.SelectEffectsListBox.Items.Add(this._appData.DisplayName(num), flag);
+                    this.SelectEffectsListBox.Items.Add(this._appData.DisplayName(index), selected);
                 }
                 this.EnableItemCheckEvent();
                 // Passing null means "use the current checked state as it is"; there is no pending
@@ -226,23 +225,23 @@ namespace MS50G_Effect_Manager
         protected void CheckOnToAllEffect(uint limit, uint sectorSize, uint memorySize)
         {
             this.DisableItemCheckEvent();
-            uint num = this.TotalWriteZDLNum(null);
-            ulong num2 = this.TotalWriteSize(null);
+            uint count = this.TotalWriteZDLNum(null);
+            ulong totalSize = this.TotalWriteSize(null);
             for (int i = 0; i < this.SelectEffectsListBox.Items.Count; i++)
             {
-                if (num >= limit)
+                if (count >= limit)
                 {
                     break;
                 }
                 if (!this.SelectEffectsListBox.GetItemChecked(i))
                 {
-                    num2 += (ulong) this._appData.ZdlSize(i, (int) sectorSize);
-                    if (num2 >= memorySize)
+                    totalSize += (ulong) this._appData.ZdlSize(i, (int) sectorSize);
+                    if (totalSize >= memorySize)
                     {
                         break;
                     }
                     this.SelectEffectsListBox.SetItemChecked(i, true);
-                    num++;
+                    count++;
                 }
             }
             this.EnableItemCheckEvent();
@@ -251,18 +250,18 @@ namespace MS50G_Effect_Manager
         protected void CheckOnToAllEffect()
         {
             this.DisableItemCheckEvent();
-            int num = 0;
-            while (num < this.SelectEffectsListBox.Items.Count)
+            int index = 0;
+            while (index < this.SelectEffectsListBox.Items.Count)
             {
-                uint num2 = this.TotalWriteZDLNum(null);
+                uint count = this.TotalWriteZDLNum(null);
                 // 0xc7 is 199. The count includes the must-write list, so fewer than 199 list
                 // items can be checked when that list is not empty.
-                if (num2 >= 0xc7L)
+                if (count >= 0xc7L)
                 {
                     break;
                 }
-                this.SelectEffectsListBox.SetItemChecked(num, true);
-                num++;
+                this.SelectEffectsListBox.SetItemChecked(index, true);
+                index++;
             }
             this.EnableItemCheckEvent();
         }
@@ -281,15 +280,15 @@ namespace MS50G_Effect_Manager
         {
             // The match is made against the upper-cased device name, so the reference string must
             // already be in upper case.
-            string str = new string(Module1.fb);
+            string deviceName = new string(Module1.fb);
             this._appData.FoundMidiInput = false;
             this._appData.FoundMidiOutput = false;
             this._appData.FoundDevice = false;
             this._appData.IsHwSuspendError = false;
             for (int index = 0; index < this._myMidi.GetInputDeviceCount(); index++)
             {
-                string str4 = this._myMidi.GetInputDeviceName(index);
-                if (string.Equals(str4.ToUpperInvariant(), str))
+                string inputName = this._myMidi.GetInputDeviceName(index);
+                if (string.Equals(inputName.ToUpperInvariant(), deviceName))
                 {
                     // Only the first matching input is recorded. The loop breaks after it.
                     this._appData.AddInputDeviceIndex(index);
@@ -299,8 +298,8 @@ namespace MS50G_Effect_Manager
             }
             for (int index = 0; index < this._myMidi.GetOutputDeviceCount(); index++)
             {
-                string str5 = this._myMidi.GetOutputDeviceName(index);
-                if (string.Equals(str5.ToUpperInvariant(), str))
+                string outputName = this._myMidi.GetOutputDeviceName(index);
+                if (string.Equals(outputName.ToUpperInvariant(), deviceName))
                 {
                     this._appData.AddOutputDeviceIndex(index);
                     this._appData.FoundMidiOutput = true;
@@ -406,19 +405,19 @@ namespace MS50G_Effect_Manager
         /// </summary>
         protected uint TotalWriteZDLNumWithoutMustWrite(ItemCheckEventArgs e)
         {
-            uint num = (uint) this.SelectEffectsListBox.CheckedIndices.Count;
+            uint count = (uint) this.SelectEffectsListBox.CheckedIndices.Count;
             if (e != null)
             {
                 if (e.NewValue == CheckState.Checked)
                 {
-                    num++;
+                    count++;
                 }
                 else
                 {
-                    num--;
+                    count--;
                 }
             }
-            return num;
+            return count;
         }
 
         protected void SetUIEnable([MarshalAs(UnmanagedType.U1)] bool state)
@@ -432,34 +431,31 @@ namespace MS50G_Effect_Manager
         }
 
         /// <summary>
-        /// Worked example with free = 0x2b2f98 (2,830,232) and used = 1,415,116: num2 = 1,415,116,
-        /// ratio 0.5, num4 = 50. The label then shows Remain 50%, and the bar shows 100 - 50 = 50
-        /// used. Once used exceeds free, num4 goes negative, percentage goes above 100 and is
-        /// capped for the bar, and the bar turns red.
+        /// Worked example with free = 0x2b2f98 (2,830,232) and used = 1,415,116: remainSize =
+        /// 1,415,116, ratio 0.5, remainPercent = 50. The label then shows Remain 50%, and the bar
+        /// shows 100 - 50 = 50 used. Once used exceeds free, remainPercent goes negative,
+        /// barPercent goes above 100 and is capped for the bar, and the bar turns red.
         /// </summary>
         protected void RecalcRemain(ItemCheckEventArgs e)
         {
-            ulong num = this.TotalWriteSize(e);
-            double num2 = ((double) this.TotalFreeSize()) - num;
-            double num3 = num2 / ((double) this.TotalFreeSize());
-            double num4 = num3 * 100.0;
+            ulong writeSize = this.TotalWriteSize(e);
+            double remainSize = ((double) this.TotalFreeSize()) - writeSize;
+            double remainRatio = remainSize / ((double) this.TotalFreeSize());
+            double remainPercent = remainRatio * 100.0;
             // Truncation toward zero: 49.9 remaining shows as 49.
-            int num5 = (int) num4;
-            int percentage = 100 - num5;
-            double num7 = 100.0 - num4;
-            int num8 = (percentage >= 100) ? 100 : percentage;
-            this.RemainProgress.Value = num8;
-            if (num7 >= 100.0)
+            int labelPercent = (int) remainPercent;
+            int barPercent = 100 - labelPercent;
+            double usedPercent = 100.0 - remainPercent;
+            this.RemainProgress.Value = (barPercent >= 100) ? 100 : barPercent;
+            if (usedPercent >= 100.0)
             {
-                Color color = Color.FromArgb(0xff, 0xff, 0, 0);
-                this.RemainProgress.ForeColor = color;
+                this.RemainProgress.ForeColor = Color.FromArgb(0xff, 0xff, 0, 0);
             }
             else
             {
-                Color color2 = Color.FromArgb(0xff, 0x33, 0x99, 0xff);
-                this.RemainProgress.ForeColor = color2;
+                this.RemainProgress.ForeColor = Color.FromArgb(0xff, 0x33, 0x99, 0xff);
             }
-            this.UpdateRemainLabel(num5);
+            this.UpdateRemainLabel(labelPercent);
         }
 
         protected void UpdateSelectEffectsLabel(ItemCheckEventArgs e)
@@ -474,24 +470,23 @@ namespace MS50G_Effect_Manager
         /// </summary>
         protected ulong TotalWriteSize(ItemCheckEventArgs e)
         {
-            ulong num = (ulong) this._appData.TotalMustWriteSize(0x1000);
-            foreach (object obj2 in this.SelectEffectsListBox.CheckedIndices)
+            ulong totalSize = (ulong) this._appData.TotalMustWriteSize(0x1000);
+            foreach (int index in this.SelectEffectsListBox.CheckedIndices)
             {
-                int num2 = (int) obj2;
-                num += (ulong) this._appData.ZdlSize(num2, (int) 0x1000);
+                totalSize += (ulong) this._appData.ZdlSize(index, 0x1000);
             }
             if (e != null)
             {
                 if (e.NewValue == CheckState.Checked)
                 {
-                    num += (ulong) this._appData.ZdlSize(e.Index, (int) 0x1000);
+                    totalSize += (ulong) this._appData.ZdlSize(e.Index, 0x1000);
                 }
                 else
                 {
-                    num -= (ulong) this._appData.ZdlSize(e.Index, (int) 0x1000);
+                    totalSize -= (ulong) this._appData.ZdlSize(e.Index, 0x1000);
                 }
             }
-            return num;
+            return totalSize;
         }
 
         protected void UpdateRemainLabel(int percentage)
@@ -507,8 +502,7 @@ namespace MS50G_Effect_Manager
         {
             if (errorStatus == -10829)
             {
-                uint rxTxTiming = timingNo;
-                Alert.ShowAlertTimeOutError(rxTxTiming.ToString());
+                Alert.ShowAlertTimeOutError(timingNo.ToString());
             }
             else if (errorStatus == -10833)
             {
@@ -583,13 +577,12 @@ namespace MS50G_Effect_Manager
                 return;
             }
             List<string> mustWriteList = this._appData.MustWriteList;
-            double num = 0.0;
-            for (int i = 0; i < mustWriteList.Count; i += 1)
+            double progress = 0.0;
+            for (int i = 0; i < mustWriteList.Count; i++)
             {
-                string str2 = mustWriteList[i];
                 // Each file is opened on the device before its data is read locally, so a failed
                 // open leaves no local file open.
-                if (!this.Process_FileOpen(str2, 1))
+                if (!this.Process_FileOpen(mustWriteList[i], 1))
                 {
                     return;
                 }
@@ -611,11 +604,10 @@ namespace MS50G_Effect_Manager
                 {
                     return;
                 }
-                num += this._appData.ProgressPerZDL;
-                object[] args = new object[] { (int) num };
+                progress += this._appData.ProgressPerZDL;
                 // BeginInvoke marshals the progress update to the UI thread without blocking this
                 // worker.
-                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), args);
+                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), (int) progress);
             }
             if (this._stopThreadFlag)
             {
@@ -626,16 +618,16 @@ namespace MS50G_Effect_Manager
             this.SetNextCheckedZDLIndex();
             while (this._appData.CurrentZDLIndex < this._appData.ZdlCount())
             {
-                string str = this._appData.FileName(this._appData.CurrentZDLIndex);
-                if (!this.Process_FileOpen(str, 1))
+                string fileName = this._appData.FileName(this._appData.CurrentZDLIndex);
+                if (!this.Process_FileOpen(fileName, 1))
                 {
                     return;
                 }
                 this._appData.OpenZDLFile(this._appData.CurrentZDLIndex);
                 while (!this._appData.IsZDLDataEnd())
                 {
-                    byte[] buffer2 = this._appData.GetCurrentZDLData(0xd00);
-                    if (!this.Process_FileWrite(buffer2))
+                    byte[] currentZDLData = this._appData.GetCurrentZDLData(0xd00);
+                    if (!this.Process_FileWrite(currentZDLData))
                     {
                         return;
                     }
@@ -646,9 +638,8 @@ namespace MS50G_Effect_Manager
                 {
                     return;
                 }
-                num += this._appData.ProgressPerZDL;
-                object[] objArray3 = new object[] { (int) num };
-                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), objArray3);
+                progress += this._appData.ProgressPerZDL;
+                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), (int) progress);
                 // The index is advanced and then re-aligned to the next checked item. Without this
                 // order, the loop would either repeat the same file or write unchecked ones.
                 this._appData.CurrentZDLIndex++;
@@ -658,8 +649,7 @@ namespace MS50G_Effect_Manager
             {
                 // The bar is forced to 100 because the summed ProgressPerZDL values may fall short
                 // of 100 after truncation.
-                object[] objArray4 = new object[] { 100 };
-                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), objArray4);
+                base.BeginInvoke(new UpdateWriteProgressDelegate(this.UpdateWriteProgress), 100);
                 // The semaphore is released only when file mode ended cleanly. The selection is
                 // saved only after both steps succeed.
                 if ((this.Process_FileModeEnd() && !this._stopThreadFlag) && this.Process_ReleaseSemaphore())
@@ -713,17 +703,17 @@ namespace MS50G_Effect_Manager
         protected bool Process_OpenDevice()
         {
             // -1 means no matching port was recorded by the scan.
-            int index = this._appData.InputDeviceIndex(0);
-            int num2 = this._appData.OutputDeviceIndex(0);
-            if ((index != -1) && (num2 != -1))
+            int inputIndex = this._appData.InputDeviceIndex(0);
+            int outputIndex = this._appData.OutputDeviceIndex(0);
+            if ((inputIndex != -1) && (outputIndex != -1))
             {
-                if (!this._myMidi.OpenInputDevice(index))
+                if (!this._myMidi.OpenInputDevice(inputIndex))
                 {
                     Alert.ShowAlertCantOpenMIDIInDevice();
                     this.EnableExitButton();
                     return false;
                 }
-                if (!this._myMidi.OpenOutputDevice(num2))
+                if (!this._myMidi.OpenOutputDevice(outputIndex))
                 {
                     // The input is closed again so that a failed output open does not leave a
                     // half-open pair.
@@ -810,10 +800,10 @@ namespace MS50G_Effect_Manager
             int errorCode = 0;
             // From here on, failures release the semaphore that was just taken, so the device is
             // not left locked.
-            int num3 = this._myMidi.SendFileModeStart(2, ref fileModeStatus, ref errorCode);
-            if (num3 != 0)
+            int error = this._myMidi.SendFileModeStart(2, ref fileModeStatus, ref errorCode);
+            if (error != 0)
             {
-                this.ShowDialogWhenErrorBlock(4, num3);
+                this.ShowDialogWhenErrorBlock(4, error);
                 this.EnableExitButton();
                 this.Process_ReleaseSemaphore();
                 return false;
@@ -839,8 +829,8 @@ namespace MS50G_Effect_Manager
         {
             int fileModeStatus = 0;
             int errorCode = 0;
-            int num2 = this._myMidi.SendFileModeEnd(2, ref fileModeStatus, ref errorCode);
-            if (num2 != 0)
+            int error = this._myMidi.SendFileModeEnd(2, ref fileModeStatus, ref errorCode);
+            if (error != 0)
             {
                 this.EnableExitButton();
                 this.Process_ReleaseSemaphore();
@@ -866,10 +856,10 @@ namespace MS50G_Effect_Manager
         protected bool Process_FileFormat()
         {
             int fileModeStatus = 0;
-            int num2 = this._myMidi.SendFileFormat(ref fileModeStatus);
-            if (num2 != 0)
+            int error = this._myMidi.SendFileFormat(ref fileModeStatus);
+            if (error != 0)
             {
-                this.Process_FileModeEndByError(5, num2);
+                this.Process_FileModeEndByError(5, error);
                 return false;
             }
             if (fileModeStatus != 0)
@@ -882,10 +872,10 @@ namespace MS50G_Effect_Manager
 
         protected bool Process_Discriptor()
         {
-            int num = this._myMidi.SendFileDiscriptor();
-            if (num != 0)
+            int error = this._myMidi.SendFileDiscriptor();
+            if (error != 0)
             {
-                this.Process_FileModeEndByError(6, num);
+                this.Process_FileModeEndByError(6, error);
                 return false;
             }
             return true;
@@ -893,26 +883,26 @@ namespace MS50G_Effect_Manager
 
         protected bool Process_FileOpen(string path, int flag)
         {
-            uint num = 0;
-            int num2 = this._myMidi.SendFileOpen(path, flag, ref num);
-            if (num2 != 0)
+            uint fileHandle = 0;
+            int error = this._myMidi.SendFileOpen(path, flag, ref fileHandle);
+            if (error != 0)
             {
-                this.Process_FileModeEndByError(7, num2);
+                this.Process_FileModeEndByError(7, error);
                 return false;
             }
             // The handle is kept in AppData so that FileWrite and FileClose use the same device
             // file.
-            this._appData.FileHandle = num;
+            this._appData.FileHandle = fileHandle;
             return true;
         }
 
         protected bool Process_FileClose()
         {
             int fileModeStatus = 0;
-            int num2 = this._myMidi.SendFileClose(this._appData.FileHandle, ref fileModeStatus);
-            if (num2 != 0)
+            int error = this._myMidi.SendFileClose(this._appData.FileHandle, ref fileModeStatus);
+            if (error != 0)
             {
-                this.Process_FileModeEndByError(9, num2);
+                this.Process_FileModeEndByError(9, error);
                 return false;
             }
             if (fileModeStatus != 0)
@@ -930,7 +920,7 @@ namespace MS50G_Effect_Manager
         /// </summary>
         protected bool Process_FileWrite(byte[] data)
         {
-            int num = 0;
+            int attempts = 0;
             int syscStatus;
             int error;
             do
@@ -947,9 +937,9 @@ namespace MS50G_Effect_Manager
                     this.Process_FileModeEndByError(8, error);
                     return false;
                 }
-                num++;
+                attempts++;
             }
-            while (num < 5);
+            while (attempts < 5);
             this._appData.CloseZDLFile();
             this.Process_FileModeEndByErrorRespondence(2, syscStatus);
             return false;
@@ -1194,8 +1184,8 @@ namespace MS50G_Effect_Manager
         {
             this.WriteProgress.Value = 0;
             // The total includes the must-write files, since they also advance the progress bar.
-            int num = (int) this.TotalWriteZDLNum(null);
-            this._appData.CalcProgressPerZDL(num);
+            int writeZDLNum = (int) this.TotalWriteZDLNum(null);
+            this._appData.CalcProgressPerZDL(writeZDLNum);
             // The UI is locked for the whole write. Only EnableExitButton unlocks Exit afterwards;
             // the other controls stay disabled.
             this.SetUIEnable(false);
