@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 public unsafe class ManagedCMidiIn : IDisposable
 {
@@ -104,13 +103,11 @@ public unsafe class ManagedCMidiIn : IDisposable
 		}
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool Open(uint uDeviceID)
 	{
 		return MidiNative.MidiInOpen(_pMidiIn, uDeviceID) != 0;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool Close()
 	{
 		return MidiNative.MidiInClose(_pMidiIn) != 0;

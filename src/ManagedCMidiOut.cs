@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 public unsafe class ManagedCMidiOut : IDisposable
 {
@@ -73,19 +72,16 @@ public unsafe class ManagedCMidiOut : IDisposable
 		return MidiNative.MidiOutGetDeviceCount(_pMidiOut);
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool Close()
 	{
 		return MidiNative.MidiOutClose(_pMidiOut) != 0;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool Open(uint uDeviceID)
 	{
 		return MidiNative.MidiOutOpen(_pMidiOut, uDeviceID) != 0;
 	}
 
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool Out(midihdr_tag* pMidiHdr)
 	{
 		return MidiNative.MidiOutSend(_pMidiOut, pMidiHdr) != 0;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Threading;
 
@@ -77,7 +76,7 @@ public partial class MyMidi : IDisposable{
 	//	受信スレッド
 	protected void ProcTime(Object obj){ProcEnter();}
 	//	Dispose
-	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)]bool disposing){
+	protected virtual void Dispose(bool disposing){
 		if(disposing){
 			StopReceiveThread();
 			_recvTimer.Dispose();
@@ -131,18 +130,10 @@ public partial class MyMidi : IDisposable{
 	protected int PostProcedure(){return 0;}
 	//	MIDI Inputを開始する
 	//	void:	なし
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool MidiInStart(){
 		_midiIn._pMidiIn->deviceID=_inDevice;
 		// A zero return from the native call means the input port failed to start.
-		int ret=MidiNative.MidiInStart(_midiIn._pMidiIn);
-		bool result;
-		if(ret==0){
-			result=false;
-		}else{
-			result=true;
-		}
-		return result;
+		return MidiNative.MidiInStart(_midiIn._pMidiIn)!=0;
 	}
 
 	public int Init(){
@@ -226,18 +217,17 @@ public partial class MyMidi : IDisposable{
 			// 904. A failed chunk closes the device file and returns.
 			do{
 				int size=_binSize-offset;
-				int tempSize;
+				int chunkSize;
 				if(size<=0x800){
-					tempSize=size;
+					chunkSize=size;
 				}else{
-					tempSize=0x800;
+					chunkSize=0x800;
 				}
-				int size2=tempSize;
-				if(FileWrite(_binData,offset,size2)<0){
+				if(FileWrite(_binData,offset,chunkSize)<0){
 					FileClose();
 					return;
 				}
-				offset=size2+offset;
+				offset=chunkSize+offset;
 			}while(_binSize!=offset);
 			if(FileClose()>=0){
 				Debug.Write("書き込み終了：");
@@ -310,44 +300,19 @@ public partial class MyMidi : IDisposable{
 	public string GetOutputDeviceName(int index){
 		return _midiOut.GetDeviceName(index);
 	}
-	[return: MarshalAs(UnmanagedType.U1)]
 	public bool OpenInputDevice(int index){
 		_inDevice=index;
 		return MidiInStart();
 	}
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool OpenOutputDevice(int index){
 		_outDevice=index;
-		int ret=MidiNative.MidiOutOpen(_midiOut._pMidiOut,(uint)index);
-		bool result;
-		if(ret==0){
-			result=false;
-		}else{
-			result=true;
-		}
-		return result;
+		return MidiNative.MidiOutOpen(_midiOut._pMidiOut,(uint)index)!=0;
 	}
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool CloseInputDevice(){
-		int ret=MidiNative.MidiInClose(_midiIn._pMidiIn);
-		bool result;
-		if(ret==0){
-			result=false;
-		}else{
-			result=true;
-		}
-		return result;
+		return MidiNative.MidiInClose(_midiIn._pMidiIn)!=0;
 	}
-	[return: MarshalAs(UnmanagedType.U1)]
 	public unsafe bool CloseOutputDevice(){
-		int ret=MidiNative.MidiOutClose(_midiOut._pMidiOut);
-		bool result;
-		if(ret==0){
-			result=false;
-		}else{
-			result=true;
-		}
-		return result;
+		return MidiNative.MidiOutClose(_midiOut._pMidiOut)!=0;
 	}
 	public int InDevice{
 		get{
