@@ -6,8 +6,7 @@ namespace MS50G_Effect_Manager
 	public partial class AboutAppForm : System.Windows.Forms.Form
 	{
 
-		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-		protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]bool disposing)
+		protected override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{

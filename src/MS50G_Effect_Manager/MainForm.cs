@@ -4,7 +4,6 @@ namespace MS50G_Effect_Manager
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Drawing;
-    using System.Runtime.InteropServices;
     using System.Threading;
     using System.Windows.Forms;
 
@@ -352,14 +351,14 @@ namespace MS50G_Effect_Manager
         /// an open handle is not reused. FoundDevice stays false from ScanMIDIDevice unless the
         /// open and the ID check both succeed.
         /// </summary>
-        protected void RescanDevice([MarshalAs(UnmanagedType.U1)] bool SendMidi)
+        protected void RescanDevice(bool sendMidi)
         {
             this._appData.RemoveAllDeviceIndex();
             this.CloseMIDIPorts();
             this.ScanMIDIDevice();
             if (this._appData.FoundMidiInput && this._appData.FoundMidiOutput)
             {
-                if (SendMidi)
+                if (sendMidi)
                 {
                     if (this.Process_OpenDevice() && this.Process_CheckDeviceID())
                     {
@@ -420,7 +419,7 @@ namespace MS50G_Effect_Manager
             return count;
         }
 
-        protected void SetUIEnable([MarshalAs(UnmanagedType.U1)] bool state)
+        protected void SetUIEnable(bool state)
         {
             this.WriteEffectsButton.Enabled = state;
             this.ExitButton.Enabled = state;
@@ -699,7 +698,6 @@ namespace MS50G_Effect_Manager
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_OpenDevice()
         {
             // -1 means no matching port was recorded by the scan.
@@ -727,7 +725,6 @@ namespace MS50G_Effect_Manager
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_CheckDeviceID()
         {
             int error = this._myMidi.CheckDeviceID();
@@ -748,7 +745,6 @@ namespace MS50G_Effect_Manager
             return true;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_CheckDeviceMode()
         {
             int error = this._myMidi.InfoRead();
@@ -767,7 +763,6 @@ namespace MS50G_Effect_Manager
             return true;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_GetSemaphore()
         {
             int semaphoreStatus = 0;
@@ -793,7 +788,6 @@ namespace MS50G_Effect_Manager
             return true;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_FileModeStart()
         {
             int fileModeStatus = 0;
@@ -978,7 +972,6 @@ namespace MS50G_Effect_Manager
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected bool Process_ReleaseSemaphore()
         {
             int semaphoreStatus = 0;
@@ -1298,7 +1291,7 @@ namespace MS50G_Effect_Manager
         /// On disposing, resources are released before the base class disposes the controls. The
         /// finally block makes sure base disposal runs even if the release throws.
         /// </summary>
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
