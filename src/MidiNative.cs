@@ -41,21 +41,14 @@ public unsafe struct midihdr_tag
 }
 
 //
-//  MIDIモジュールの大域変数
-//
-public static class Module1
-{
-	//	MS-50Gのポート名 (大文字)
-	public static readonly char[] fb = "MS-50G".ToCharArray();
-}
-
-//
 //  winmm.dll によるMIDI入出力; 0以外が成功
 //
 public static unsafe class MidiNative
 {
 	public const int BufferSize = 1024;
 	public const int DataSize = 7168;
+	//	MS-50Gのポート名 (大文字)
+	public const string DeviceName = "MS-50G";
 	const uint CALLBACK_FUNCTION = 0x30000;
 	const uint MIM_LONGDATA = 0x3C4;
 

@@ -275,11 +275,11 @@ namespace MS50G_Effect_Manager
             this.EnableItemCheckEvent();
         }
 
-        protected unsafe void ScanMIDIDevice()
+        protected void ScanMIDIDevice()
         {
             // The match is made against the upper-cased device name, so the reference string must
             // already be in upper case.
-            string deviceName = new string(Module1.fb);
+            string deviceName = MidiNative.DeviceName;
             this._appData.FoundMidiInput = false;
             this._appData.FoundMidiOutput = false;
             this._appData.FoundDevice = false;

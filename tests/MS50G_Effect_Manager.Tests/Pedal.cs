@@ -32,7 +32,7 @@ namespace MS50G_Effect_Manager.Tests
         public static MyMidi Open()
         {
             MyMidi midi = new MyMidi();
-            string name = new string(Module1.fb);
+            string name = MidiNative.DeviceName;
             int input = Enumerable.Range(0, midi.GetInputDeviceCount()).Single(i => midi.GetInputDeviceName(i).ToUpperInvariant() == name);
             int output = Enumerable.Range(0, midi.GetOutputDeviceCount()).Single(i => midi.GetOutputDeviceName(i).ToUpperInvariant() == name);
             Assert.True(midi.OpenInputDevice(input));
