@@ -148,19 +148,19 @@ namespace MS50G_Effect_Manager
             // so CloseZDLFile must run before this.
             DeleteDatFolder();
 
-            string[] exeNames = System.IO.Directory.GetFiles(Application.StartupPath);
+            string[] fileNames = System.IO.Directory.GetFiles(Application.StartupPath);
             string fileFullPath = "";
             int i;
 
-            for (i = 0; i < exeNames.Length; ++i)
+            for (i = 0; i < fileNames.Length; ++i)
             {
-                var datFileNameStr = System.IO.Path.GetFileName(exeNames[i]);
+                var datFileNameStr = System.IO.Path.GetFileName(fileNames[i]);
                 // The pattern is not anchored, so any file name that contains it matches. The
                 // first match in the directory listing is used.
                 if (System.Text.RegularExpressions.Regex.IsMatch(datFileNameStr, @"MS-50G_Effect_Manager\d+_\d\.dat",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase) == true)
                 {
-                    fileFullPath = exeNames[i];
+                    fileFullPath = fileNames[i];
                     var filename = System.IO.Path.GetFileNameWithoutExtension(datFileNameStr);
                     // The archive must hold a folder named like the dat file without its
                     // extension, because every later path goes through it.
@@ -200,7 +200,7 @@ namespace MS50G_Effect_Manager
                 XmlElement xRoot = xDoc.DocumentElement;
                 if (xRoot == null) { return 5; }
                 XmlNodeList xEffects = xRoot.ChildNodes;
-                String xPresetNumber, xDispName, xFileName;
+                String xDispName, xFileName;
 
                 bool defaultFlag, mustWriteFlag;
 
@@ -212,9 +212,8 @@ namespace MS50G_Effect_Manager
                     {
                         // The fields are reset for each AppEffects entry, so values never carry
                         // over from the previous one. If a tag appears twice, the later one wins.
-                        xPresetNumber = "";
-                        xDispName = xPresetNumber;
-                        xFileName = xPresetNumber;
+                        xDispName = "";
+                        xFileName = "";
                         defaultFlag = false;
                         mustWriteFlag = false;
                         foreach (XmlElement xData in xEffect.ChildNodes)
@@ -389,10 +388,7 @@ namespace MS50G_Effect_Manager
         {
             // With no file open, this counts as finished, so a write loop stops.
             if (_currentZDLData == null) { return true; }
-            bool flag;
-            if (_currentZDLDataPoint < _currentZDLDataStream.Length) { flag = false; }
-            else { flag = true; }
-            return flag;
+            return _currentZDLDataPoint >= _currentZDLDataStream.Length;
         }
 
         public void AddInputDeviceIndex(int deviceIndex)
@@ -541,18 +537,18 @@ namespace MS50G_Effect_Manager
             String displayNameStr = "DisplayName";
             String selectedStateStr = "LastSelectedState";
             XmlElement recipeItem;
-            XmlElement recipeXPositionTagItem;
-            XmlElement recipeYPositionTagItem;
+            XmlElement displayNameItem;
+            XmlElement selectedStateItem;
             foreach (LastSelected data in datas)
             {
-                recipeXPositionTagItem = doc.CreateElement(displayNameStr);
-                recipeYPositionTagItem = doc.CreateElement(selectedStateStr);
-                recipeXPositionTagItem.InnerText = data.displayName;
-                if (data.selectedState == true) { recipeYPositionTagItem.InnerText = @"true"; }
-                else { recipeYPositionTagItem.InnerText = @"false"; }
+                displayNameItem = doc.CreateElement(displayNameStr);
+                selectedStateItem = doc.CreateElement(selectedStateStr);
+                displayNameItem.InnerText = data.displayName;
+                if (data.selectedState == true) { selectedStateItem.InnerText = @"true"; }
+                else { selectedStateItem.InnerText = @"false"; }
                 recipeItem = doc.CreateElement(recipeStr);
-                recipeItem.AppendChild(recipeXPositionTagItem);
-                recipeItem.AppendChild(recipeYPositionTagItem);
+                recipeItem.AppendChild(displayNameItem);
+                recipeItem.AppendChild(selectedStateItem);
                 root.AppendChild(recipeItem);
             }
 
