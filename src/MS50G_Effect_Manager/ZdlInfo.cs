@@ -26,11 +26,9 @@ namespace MS50G_Effect_Manager
 
         public ZdlInfo()
         {
-            // One empty string for both fields, so neither is ever null before it is filled.
-            string defaultString = "";
-
-            this.displayName = defaultString;
-            this.fileName = defaultString;
+            // Both names start empty, so neither is ever null before it is filled.
+            this.displayName = "";
+            this.fileName = "";
             // A new entry is never the default file and is never marked selected until the caller
             // sets these flags.
             this.isDefault = false;
